@@ -16,7 +16,7 @@ using System.Windows.Media.Media3D;
 using System.Linq;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
-using PhoneScene;
+using static ZenraTix.Desktop.PhoneScene;
 
 namespace ZenraTix.Desktop
 {

@@ -160,7 +160,7 @@ namespace ZenraTix.Desktop
             {
                 // Every failure path returns false and leaves the cached session untouched, so
                 // false means no fresh answer was obtained.
-                if (ex.Kind == AuthError.Network)
+                if (ex.Kind == AuthErrorKind.Offline)
                 {
                     // Offline mode! Keep using cached session data.
                     return false; // inform caller we are operating offline

@@ -1561,7 +1561,7 @@ namespace ZenraTix.Desktop
         /// <summary>
         /// Wraps a new cube drawing in a 22 px Image for the title bar and the account page.
         /// </summary>
-        private static FrameworkElement CreateGeometricCubeLogo()
+        internal static FrameworkElement CreateGeometricCubeLogo()
         {
             var img = new Image
             {
@@ -3447,7 +3447,7 @@ namespace ZenraTix.Desktop
         /// <summary>
         /// Shared text factory. The colour becomes a new frozen brush for each block.
         /// </summary>
-        private static TextBlock Text(string value, double size, Color color, FontWeight weight, TextAlignment alignment = TextAlignment.Left, VerticalAlignment vertical = VerticalAlignment.Stretch)
+        internal static TextBlock Text(string value, double size, Color color, FontWeight weight, TextAlignment alignment = TextAlignment.Left, VerticalAlignment vertical = VerticalAlignment.Stretch)
         {
             return new TextBlock { Text = value, FontSize = size, Foreground = Brush(color), FontWeight = weight, TextAlignment = alignment, VerticalAlignment = vertical };
         }
@@ -3468,7 +3468,7 @@ namespace ZenraTix.Desktop
         /// Only the corner radius is fixed here. The template defines no triggers, so buttons have
         /// no built-in hover or pressed look.
         /// </summary>
-        private static void ApplyFlatButtonTemplate(Button btn, CornerRadius cornerRadius)
+        internal static void ApplyFlatButtonTemplate(Button btn, CornerRadius cornerRadius)
         {
             if (btn == null) return;
             var template = new ControlTemplate(typeof(Button));
@@ -3494,7 +3494,7 @@ namespace ZenraTix.Desktop
         /// Primary buttons use a light background with dark text; secondary buttons use the
         /// elevated dark surface. Both get the flat template with 3 px corners.
         /// </summary>
-        private static Button ActionButton(string text, bool primary)
+        internal static Button ActionButton(string text, bool primary)
         {
             var button = new Button 
             { 
@@ -3509,7 +3509,7 @@ namespace ZenraTix.Desktop
         /// Creates a new brush on every call and freezes it, so it is read-only and can be shared
         /// between elements.
         /// </summary>
-        private static System.Windows.Media.SolidColorBrush Brush(Color color)
+        internal static System.Windows.Media.SolidColorBrush Brush(Color color)
         {
             var brush = new System.Windows.Media.SolidColorBrush(color);
             brush.Freeze();

@@ -14,7 +14,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Media;
-using Config = ZenraTix.WelrerenConfig;
+using Config = ZenraTix.Desktop.Config;
 
 namespace ZenraTix.Desktop
 {

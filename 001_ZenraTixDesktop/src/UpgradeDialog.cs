@@ -305,7 +305,7 @@ namespace ZenraTix.Desktop
             }
             catch (AuthException authError)
             {
-                errorLabel.Text = authError.Kind == AuthErrorKind.Network
+                errorLabel.Text = authError.Kind == AuthErrorKind.Offline
                     ? "No internet connection. Check your network and try again."
                     : "Server error: " + authError.Message;
                 _statusLabel.Text = "";
@@ -363,7 +363,7 @@ namespace ZenraTix.Desktop
                 }
                 catch (AuthException authError)
                 {
-                    if (authError.Kind == AuthErrorKind.Network)
+                    if (authError.Kind == AuthErrorKind.Offline)
                     {
                         _statusLabel.Text = "Offline — will retry when connection restores…";
                     }
