@@ -97,7 +97,7 @@ namespace ZenraTix.Desktop
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
+        internal struct RECT
         {
             public int Left;
             public int Top;

@@ -32,19 +32,10 @@ namespace ZenraTix.Desktop
         private static extern IntPtr FindWindow(string? className, string windowName);
 
         [DllImport("user32.dll")]
-        private static extern bool GetClientRect(IntPtr hwnd, out RECT rect);
+        private static extern bool GetClientRect(IntPtr hwnd, out MainWindow.RECT rect);
 
         [DllImport("user32.dll")]
         private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
 
         private readonly object sync = new object();
         private Process? process;
@@ -199,7 +190,7 @@ namespace ZenraTix.Desktop
         private bool CaptureFrame()
         {
             IntPtr hwnd = FindWindow(null, WindowTitle);
-            if (hwnd == IntPtr.Zero || !GetClientRect(hwnd, out RECT rect)) return false;
+            if (hwnd == IntPtr.Zero || !GetClientRect(hwnd, out MainWindow.RECT rect)) return false;
             int width = rect.Right - rect.Left;
             int height = rect.Bottom - rect.Top;
             if (width <= 0 || height <= 0) return false;
