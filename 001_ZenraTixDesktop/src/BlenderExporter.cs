@@ -452,8 +452,10 @@ namespace ZenraTix.Desktop
                 using (var proc = Process.Start(psi))
                 {
                     // Both output streams are captured so they can be shown in the error message.
+                    // Standard error is drained alongside, so a full pipe cannot block Blender.
+                    var stdErrRead = proc.StandardError.ReadToEndAsync();
                     string stdOut = proc.StandardOutput.ReadToEnd();
-                    string stdErr = proc.StandardError.ReadToEnd();
+                    string stdErr = stdErrRead.Result;
                     proc.WaitForExit();
 
                     // Success needs a zero exit code and the scene file on disk; a zero exit
@@ -470,7 +472,7 @@ namespace ZenraTix.Desktop
                 {
                     // Opening the result in a normal window is best effort: if that launch fails,
                     // the export still succeeds and the path is returned.
-                    Process.Start(blenderExe, "\"" + outputBlendPath + "\"");
+                    Process.Start(blenderExe, "\"" + outputBlendPath + "\"")?.Dispose();
                 }
                 catch { }
 

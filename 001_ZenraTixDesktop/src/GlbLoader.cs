@@ -33,7 +33,7 @@ namespace ZenraTix.Desktop
             GlbLoader.DebugLog.Clear();
             var log = new System.Collections.Generic.List<string>();
             log.Add(DateTime.Now.ToString("o") + " Loading: " + filePath);
-            if (!File.Exists(filePath)) { log.Add("  FILE NOT FOUND"); File.WriteAllLines(logPath, log.ToArray()); return new Model3DGroup(); }
+            if (!File.Exists(filePath)) { log.Add("  FILE NOT FOUND"); try { File.WriteAllLines(logPath, log.ToArray()); } catch { } return new Model3DGroup(); }
             byte[] glbData = File.ReadAllBytes(filePath);
             // Twenty bytes is the smallest file that can hold the 12-byte header plus the first
             // chunk's 8-byte length-and-type header.

@@ -329,6 +329,8 @@ namespace ZenraTix.Desktop
         /// </summary>
         private TextBlock? anRateKpi, anLatencyKpi, anLossKpi, anMagKpi, anFpsKpi;
         private TextBlock? anPeakGyroKpi, anAccelMagKpi, anUptimeKpi;
+        /// <summary>Highest gyro rate of the current connection, shown by anPeakGyroKpi.</summary>
+        private double peakGyro;
         private Sparkline? anGyroSparkline, anAccelSparkline, anQuatSparkline;
 
         /// <summary>
@@ -685,9 +687,8 @@ namespace ZenraTix.Desktop
 
         /// <summary>
         /// Runs the adb steps on a thread-pool task because each RunProcessSilent call can block
-        /// for up to 10 s. Every scene update goes back through Dispatcher.Invoke. Only a missing
-        /// adb or an empty device list stops early. RunProcessSilent reports nothing back, so once
-        /// a device is listed the sequence always reaches the final banner.
+        /// for up to 10 s. Every scene update goes back through Dispatcher.Invoke. A missing adb, an
+        /// empty device list or a failed install or reverse step stops early with a failure banner.
         /// </summary>
         private void AutoSetupEverything()
         {
@@ -739,14 +740,22 @@ namespace ZenraTix.Desktop
                     Dispatcher.Invoke(() => scene.ShowSyncFeedback("INSTALLING / VERIFYING APK..."));
                     // -r replaces an installed copy and -d allows a version downgrade, so the
                     // bundled APK replaces any version already on the phone.
-                    RunProcessSilent(adbPath, $"-s \"{serial}\" install -r -d \"{apkPath}\"");
+                    if (!RunProcessSilent(adbPath, $"-s \"{serial}\" install -r -d \"{apkPath}\""))
+                    {
+                        Dispatcher.Invoke(() => scene.ShowSyncFeedback("✕ AUTO-SETUP FAILED: APK INSTALL"));
+                        return;
+                    }
                 }
 
                 // 3. ADB Reverse
                 Dispatcher.Invoke(() => scene.ShowSyncFeedback("CONFIGURING MOTION REVERSE TUNNEL..."));
                 // Forwards TCP port 48111 on the phone to the same port on this PC, so the phone
                 // app can reach the desktop over the USB link.
-                RunProcessSilent(adbPath, $"-s \"{serial}\" reverse tcp:48111 tcp:48111");
+                if (!RunProcessSilent(adbPath, $"-s \"{serial}\" reverse tcp:48111 tcp:48111"))
+                {
+                    Dispatcher.Invoke(() => scene.ShowSyncFeedback("✕ AUTO-SETUP FAILED: REVERSE TUNNEL"));
+                    return;
+                }
 
                 // 4. Launch App
                 Dispatcher.Invoke(() => scene.ShowSyncFeedback("LAUNCHING MOBILE APP..."));
@@ -769,9 +778,10 @@ namespace ZenraTix.Desktop
 
         /// <summary>
         /// Starts the program with no shell and no window and waits at most 10 s. A process still
-        /// running after that is left running, and any start failure is swallowed.
+        /// running after that is left running. True only when it exited with code 0 in time; a
+        /// start failure gives false.
         /// </summary>
-        private static void RunProcessSilent(string exe, string args)
+        private static bool RunProcessSilent(string exe, string args)
         {
             try
             {
@@ -781,11 +791,10 @@ namespace ZenraTix.Desktop
                     CreateNoWindow = true
                 };
                 using var process = Process.Start(psi);
-                // Process.Start can return null, hence the null-conditional. The wait result is
-                // ignored, so a timeout looks the same as a normal exit.
-                process?.WaitForExit(10000);
+                // Process.Start can return null, which counts as a failure, and so does a timeout.
+                return process != null && process.WaitForExit(10000) && process.ExitCode == 0;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>
@@ -1803,10 +1812,11 @@ namespace ZenraTix.Desktop
         /// Entering saves the aspect, collapses the top bar, bottom strip, divider and inspector to
         /// zero, removes the stage margin and forces Full. Leaving restores the literal sizes from
         /// BuildInterface and the saved aspect. The window state is not changed, so the stage fills
-        /// whatever size the window currently has.
+        /// whatever size the window currently has. Focus mode is entered only from the Studio page.
         /// </summary>
         private void Toggle3DStageFullscreen()
         {
+            if (!is3DStageFullscreen && currentNav != MainNavTab.Studio) return;
             if (!is3DStageFullscreen)
             {
                 // Enter fullscreen mode
@@ -1843,7 +1853,7 @@ namespace ZenraTix.Desktop
                 // These values must match the sizes set in BuildInterface, or leaving focus mode
                 // would change the layout.
                 if (topRowDef != null) topRowDef.Height = new GridLength(68);
-                if (bottomRowDef != null) bottomRowDef.Height = new GridLength(88);
+                if (bottomRowDef != null) bottomRowDef.Height = new GridLength(currentNav == MainNavTab.Studio ? 88 : 0);
                 if (inspectorColDef != null) inspectorColDef.Width = new GridLength(420);
                 if (dividerColDef != null) dividerColDef.Width = new GridLength(1);
 
@@ -2938,9 +2948,10 @@ namespace ZenraTix.Desktop
 
         /// <summary>
         /// The event can fire off the UI thread, as it may after the Task.Run refresh in OnLoaded,
-        /// so the handler re-runs itself on the dispatcher. It rebuilds the Studio panel, relabels
-        /// the capture button and rebuilds the account page if it is showing. The analytics page
-        /// and the Stats panel are left as they are.
+        /// so the handler re-runs itself on the dispatcher. It rebuilds the Studio panel, brings its
+        /// swatches and scale to the current background and scale, relabels the capture button and
+        /// rebuilds the account page if it is showing. The analytics page and the Stats panel are
+        /// left as they are.
         /// </summary>
         private void OnEntitlementsChanged(object? sender, EventArgs e)
         {
@@ -2953,6 +2964,8 @@ namespace ZenraTix.Desktop
             // A new panel replaces the old one. It is shown at once only when the Studio tab is
             // current; otherwise SwitchInspectorTab shows it later.
             studioPanel = BuildStudioInspectorSections();
+            UpdateBackgroundSwatches();
+            SetPhoneScale(scene.ModelScale * 100);
             if (currentTab == SidebarTab.Studio)
             {
                 sidebarScroll!.Content = studioPanel;
@@ -2976,14 +2989,17 @@ namespace ZenraTix.Desktop
         }
 
         /// <summary>
-        /// Unhooks rendering and stops the timers before disposing the receiver and the bridge, so
-        /// no callback reads them after disposal. Errors while closing the popup are ignored.
+        /// Unhooks rendering and stops the timers and any live recording before disposing the
+        /// receiver and the bridge, so no callback reads them after disposal. Errors while closing
+        /// the popup are ignored.
         /// </summary>
         private void OnClosed(object? sender, EventArgs e)
         {
             CompositionTarget.Rendering -= OnRendering;
             uiTimer.Stop();
             entitlementTimer.Stop();
+            recordTimer?.Stop();
+            blenderExporter.StopRecording();
             EntitlementManager.EntitlementsChanged -= OnEntitlementsChanged;
             if (popupWindow != null)
             {
@@ -3276,6 +3292,7 @@ namespace ZenraTix.Desktop
                 if (anRateKpi != null) anRateKpi.Text = "0.0 HZ";
                 if (anLatencyKpi != null) anLatencyKpi.Text = "— MS";
                 if (anMagKpi != null) anMagKpi.Text = "NO SIGNAL";
+                peakGyro = 0;
                 if (anPeakGyroKpi != null) anPeakGyroKpi.Text = "0.00 RAD/S";
                 if (anAccelMagKpi != null) anAccelMagKpi.Text = "0.00 M/S²";
 
@@ -3336,7 +3353,8 @@ namespace ZenraTix.Desktop
             if (anMagKpi != null) anMagKpi.Text = Accuracy(frame.MagneticAccuracy) + " (" + frame.MagneticAccuracy + ")";
             // Based only on scrcpy.IsRunning: 60 FPS while running, 0 otherwise.
             if (anFpsKpi != null) anFpsKpi.Text = scrcpy.IsRunning ? "60 FPS" : "0 FPS";
-            if (anPeakGyroKpi != null) anPeakGyroKpi.Text = frame.Gyro.Length.ToString("0.00", CultureInfo.InvariantCulture) + " RAD/S";
+            peakGyro = Math.Max(peakGyro, frame.Gyro.Length);
+            if (anPeakGyroKpi != null) anPeakGyroKpi.Text = peakGyro.ToString("0.00", CultureInfo.InvariantCulture) + " RAD/S";
             if (anAccelMagKpi != null) anAccelMagKpi.Text = frame.LinearAcceleration.Length.ToString("0.00", CultureInfo.InvariantCulture) + " M/S²";
             
             if (anUptimeKpi != null)

@@ -1,10 +1,11 @@
 /*
  * Talks to the account web API for the desktop client. Each public method builds a small JSON body
  * by string concatenation, sends it through PostAsync or GetAsync, and reads fields from the reply
- * with hand-written string scanners rather than a JSON parser. All requests share one HttpClient
- * and the base URL from Config. Failures reach callers as an AuthException whose kind separates
- * offline, bad input, invalid session and server error, and a few methods turn some of those kinds
- * into a result instead of throwing.
+ * with hand-written string scanners rather than a JSON parser; only the text of a string value is
+ * escaped and decoded with JavaScriptSerializer. All requests share one HttpClient and the base
+ * URL from Config. Failures reach callers as an AuthException whose kind separates offline, bad
+ * input, invalid session and server error, and a few methods turn some of those kinds into a
+ * result instead of throwing.
  */
 using System;
 using System.Collections.Generic;
@@ -12,6 +13,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace ZenraTix.Desktop;
 
@@ -437,7 +439,8 @@ internal static class AuthClient
 	}
 
 	/// <summary>
-	/// Escapes only backslashes and double quotes, doubling each, and maps null to "".
+	/// Escapes the text as the inside of a JSON string, control characters included, and maps null
+	/// to "".
 	/// </summary>
 	private static string Escape(string s)
 	{
@@ -445,13 +448,15 @@ internal static class AuthClient
 		{
 			return "";
 		}
-		return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+		string text = new JavaScriptSerializer().Serialize(s);
+		return text.Substring(1, text.Length - 2);
 	}
 
 	/// <summary>
 	/// Finds the first occurrence of "key":" with no whitespace around the colon, then scans to the
-	/// next quote not preceded by a backslash. For example, {"a":"x\"y"} with key "a" returns x"y.
-	/// It returns null if the key is absent or the string never closes.
+	/// next quote that is not part of an escape and decodes the JSON escapes in between. For
+	/// example, {"a":"x\"y"} with key "a" returns x"y. It returns null if the key is absent or the
+	/// string never closes.
 	/// </summary>
 	private static string ExtractJsonString(string json, string key)
 	{
@@ -467,16 +472,16 @@ internal static class AuthClient
 		}
 		int num2 = num + text.Length;
 		int num3 = num2;
-		// The check on the previous character lets an escaped quote stay inside the value instead
-		// of ending it.
-		while (num3 < json.Length && (json[num3] != '"' || json[num3 - 1] == '\\'))
+		// A backslash skips the character after it, so an escaped quote stays inside the value
+		// instead of ending it, and an escaped backslash before the closing quote does not.
+		while (num3 < json.Length && json[num3] != '"')
 		{
-			num3++;
+			num3 += json[num3] == '\\' ? 2 : 1;
 		}
 		if (num3 < json.Length)
 		{
 			string text2 = json.Substring(num2, num3 - num2);
-			return text2.Replace("\\\"", "\"").Replace("\\\\", "\\");
+			return new JavaScriptSerializer().Deserialize<string>("\"" + text2 + "\"");
 		}
 		return null;
 	}

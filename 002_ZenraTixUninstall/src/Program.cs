@@ -85,6 +85,9 @@ namespace ZenraTix.Uninstall
             // The folder reaches the command through an environment variable that cmd expands,
             // instead of being spliced into the command text.
             psi.EnvironmentVariables["UNINSTALL_TARGET_DIR"] = installRoot;
+            // The shell runs in the temporary folder, as rmdir cannot remove the shell's own
+            // working folder, which this one inherits when started from the install folder.
+            psi.WorkingDirectory = Path.GetTempPath();
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.WindowStyle = ProcessWindowStyle.Hidden;

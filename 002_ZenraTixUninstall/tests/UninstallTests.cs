@@ -9,8 +9,9 @@ namespace ZenraTix.Uninstall.Tests
 {
     /// <summary>
     /// Runs the built uninstaller under Mono from a temporary install folder, with HOME and the
-    /// working directory in temporary folders and stubs/ first on PATH, and answers its message
-    /// boxes by clicking their buttons with xdotool on the display that .ci/run starts.
+    /// working directory (unless a test starts it in the install folder) in temporary folders and
+    /// stubs/ first on PATH, and answers its message boxes by clicking their buttons with xdotool
+    /// on the display that .ci/run starts.
     /// </summary>
     public sealed class UninstallTests : IDisposable
     {
@@ -19,6 +20,7 @@ namespace ZenraTix.Uninstall.Tests
         private readonly string home;
         private readonly string work;
         private readonly string userData;
+        private string startFolder;
         private Process scrcpy;
 
         public UninstallTests()
@@ -27,6 +29,7 @@ namespace ZenraTix.Uninstall.Tests
             home = Directory.CreateDirectory(Path.Combine(root, "home")).FullName;
             work = Directory.CreateDirectory(Path.Combine(root, "work")).FullName;
             userData = Path.Combine(home, ".local", "share", "ZenraTix");
+            startFolder = work;
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZenraTix.Uninstall.exe"), Path.Combine(install, "ZenraTix.Uninstall.exe"));
         }
 
@@ -77,6 +80,16 @@ namespace ZenraTix.Uninstall.Tests
         }
 
         [Fact]
+        public void StartedFromItsOwnFolderStillRemovesIt()
+        {
+            Install();
+            startFolder = install;
+            Uninstall(("Uninstall ZenraTix", "Yes"), ("Uninstall ZenraTix", "No"), ("ZenraTix", "OK"));
+
+            Assert.True(WaitUntil(() => !Directory.Exists(install)), "install folder was not removed");
+        }
+
+        [Fact]
         public void NoToUninstallRemovesNothing()
         {
             Install();
@@ -112,7 +125,7 @@ namespace ZenraTix.Uninstall.Tests
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(install, "ZenraTix.Uninstall.exe") + "\"")
             {
                 UseShellExecute = false,
-                WorkingDirectory = work,
+                WorkingDirectory = startFolder,
                 RedirectStandardError = true
             };
             psi.EnvironmentVariables["HOME"] = home;
