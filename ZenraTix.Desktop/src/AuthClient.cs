@@ -155,10 +155,10 @@ internal static class AuthClient
 				request.Headers.Add("Authorization", "Bearer " + sessionToken);
 			}
 			HttpResponseMessage response = await _http.SendAsync(request);
-			string text = await response.Content.ReadAsStringAsync();
+			string body = await response.Content.ReadAsStringAsync();
 			if (response.IsSuccessStatusCode)
 			{
-				return text;
+				return body;
 			}
 			if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
 			{
@@ -167,8 +167,8 @@ internal static class AuthClient
 			if (response.StatusCode == HttpStatusCode.BadRequest)
 			{
 				// Falls back to a fixed text when the 400 body has no readable "error" string.
-				string text3 = ExtractJsonString(text, "error") ?? "Bad request";
-				throw new AuthException(text3, AuthErrorKind.InvalidInput);
+				string error = ExtractJsonString(body, "error") ?? "Bad request";
+				throw new AuthException(error, AuthErrorKind.InvalidInput);
 			}
 			throw new AuthException("Server error", AuthErrorKind.ServerError);
 		}
@@ -200,15 +200,15 @@ internal static class AuthClient
 			}
 			string requestUri = Config.ApiBaseUrl.TrimEnd('/') + endpoint;
 			HttpResponseMessage response = await _http.GetAsync(requestUri);
-			string text = await response.Content.ReadAsStringAsync();
+			string body = await response.Content.ReadAsStringAsync();
 			if (response.IsSuccessStatusCode)
 			{
-				return text;
+				return body;
 			}
 			if (response.StatusCode == HttpStatusCode.BadRequest)
 			{
-				string text3 = ExtractJsonString(text, "error") ?? "Bad request";
-				throw new AuthException(text3, AuthErrorKind.InvalidInput);
+				string error = ExtractJsonString(body, "error") ?? "Bad request";
+				throw new AuthException(error, AuthErrorKind.InvalidInput);
 			}
 			throw new AuthException("Server error", AuthErrorKind.ServerError);
 		}
@@ -230,14 +230,13 @@ internal static class AuthClient
 	{
 		try
 		{
-			string text = await GetAsync("/api/auth/check-username?username=" + Uri.EscapeDataString(username));
-			// A missing or false "available" reads as false.
-			bool available = ExtractJsonBool(text, "available");
-			string error = ExtractJsonString(text, "error");
-			UsernameCheckResult usernameCheckResult = new UsernameCheckResult();
-			usernameCheckResult.Available = available;
-			usernameCheckResult.Error = error;
-			return usernameCheckResult;
+			string json = await GetAsync("/api/auth/check-username?username=" + Uri.EscapeDataString(username));
+			return new UsernameCheckResult
+			{
+				// A missing or false "available" reads as false.
+				Available = ExtractJsonBool(json, "available"),
+				Error = ExtractJsonString(json, "error")
+			};
 		}
 		catch (Exception ex)
 		{
@@ -251,8 +250,8 @@ internal static class AuthClient
 
 	public static async Task<bool> SimulatePaymentAsync(string orderId)
 	{
-		string text = "{\"orderId\":\"" + Escape(orderId) + "\"}";
-		string json = await PostAsync("/api/payment/simulate", text);
+		string jsonBody = "{\"orderId\":\"" + Escape(orderId) + "\"}";
+		string json = await PostAsync("/api/payment/simulate", jsonBody);
 		return ExtractJsonBool(json, "success");
 	}
 
@@ -266,8 +265,7 @@ internal static class AuthClient
 		{
 			return "";
 		}
-		string text = raw.ToUpperInvariant().Replace(" ", "");
-		return text;
+		return raw.ToUpperInvariant().Replace(" ", "");
 	}
 
 	/// <summary>
@@ -310,8 +308,8 @@ internal static class AuthClient
 
 	public static async Task<RegisterResult> RegisterAsync(string displayName)
 	{
-		string text = "{\"displayName\":\"" + Escape(displayName) + "\"}";
-		string json = await PostAsync("/api/auth/register", text);
+		string jsonBody = "{\"displayName\":\"" + Escape(displayName) + "\"}";
+		string json = await PostAsync("/api/auth/register", jsonBody);
 		RegisterResult registerResult = new RegisterResult();
 		registerResult.AccessCode = ExtractJsonString(json, "accessCode");
 		registerResult.SessionToken = ExtractJsonString(json, "sessionToken");
@@ -323,14 +321,14 @@ internal static class AuthClient
 
 	public static async Task<LoginResult> LoginAsync(string rawCode)
 	{
-		string text = NormalizeCode(rawCode);
+		string code = NormalizeCode(rawCode);
 		// Rejects a null or malformed code before any request is sent, because NormalizeCode turns
 		// null into "" and that fails the length check.
-		if (!IsValidCodeFormat(text))
+		if (!IsValidCodeFormat(code))
 		{
 			throw new AuthException("Invalid code format. Expected XXX-0000-XXXX", AuthErrorKind.InvalidCodeFormat);
 		}
-		string jsonBody = "{\"accessCode\":\"" + Escape(text) + "\"}";
+		string jsonBody = "{\"accessCode\":\"" + Escape(code) + "\"}";
 		string json = await PostAsync("/api/auth/login", jsonBody);
 		LoginResult loginResult = new LoginResult();
 		loginResult.SessionToken = ExtractJsonString(json, "sessionToken");
@@ -398,8 +396,8 @@ internal static class AuthClient
 	{
 		// Escape turns a null orderId into an empty string, so the request still carries an
 		// "orderId" field.
-		string text = "{\"orderId\":\"" + Escape(orderId) + "\"}";
-		string json = await PostAsync("/api/payment/status", text, sessionToken);
+		string jsonBody = "{\"orderId\":\"" + Escape(orderId) + "\"}";
+		string json = await PostAsync("/api/payment/status", jsonBody, sessionToken);
 		PaymentStatusResult paymentStatusResult = new PaymentStatusResult();
 		paymentStatusResult.Status = ExtractJsonString(json, "status");
 		paymentStatusResult.Plan = ExtractJsonString(json, "plan");
@@ -416,13 +414,12 @@ internal static class AuthClient
 			Plan = ExtractJsonString(json, "plan"),
 			Features = ParseStringArray(ExtractJsonArray(json, "features"))
 		};
-		string text2 = ExtractJsonString(json, "createdAt");
-		DateTime dateTime2;
+		string createdAt = ExtractJsonString(json, "createdAt");
 		// TryParse uses the current culture. If "createdAt" is missing or unparsable, CreatedAt
 		// keeps DateTime's default value.
-		if (DateTime.TryParse(text2, out dateTime2))
+		if (DateTime.TryParse(createdAt, out DateTime created))
 		{
-			profileResult.CreatedAt = dateTime2;
+			profileResult.CreatedAt = created;
 		}
 		// Always set to a new empty list, so callers get a non-null collection.
 		profileResult.TransactionHistory = new List<TransactionSummary>();
@@ -448,8 +445,8 @@ internal static class AuthClient
 		{
 			return "";
 		}
-		string text = new JavaScriptSerializer().Serialize(s);
-		return text.Substring(1, text.Length - 2);
+		string quoted = new JavaScriptSerializer().Serialize(s);
+		return quoted.Substring(1, quoted.Length - 2);
 	}
 
 	/// <summary>
@@ -464,24 +461,23 @@ internal static class AuthClient
 		{
 			return null;
 		}
-		string text = "\"" + key + "\":\"";
-		int num = json.IndexOf(text);
-		if (num < 0)
+		string pattern = "\"" + key + "\":\"";
+		int keyIndex = json.IndexOf(pattern);
+		if (keyIndex < 0)
 		{
 			return null;
 		}
-		int num2 = num + text.Length;
-		int num3 = num2;
+		int start = keyIndex + pattern.Length;
+		int end = start;
 		// A backslash skips the character after it, so an escaped quote stays inside the value
 		// instead of ending it, and an escaped backslash before the closing quote does not.
-		while (num3 < json.Length && json[num3] != '"')
+		while (end < json.Length && json[end] != '"')
 		{
-			num3 += json[num3] == '\\' ? 2 : 1;
+			end += json[end] == '\\' ? 2 : 1;
 		}
-		if (num3 < json.Length)
+		if (end < json.Length)
 		{
-			string text2 = json.Substring(num2, num3 - num2);
-			return new JavaScriptSerializer().Deserialize<string>("\"" + text2 + "\"");
+			return new JavaScriptSerializer().Deserialize<string>("\"" + json.Substring(start, end - start) + "\"");
 		}
 		return null;
 	}
@@ -496,8 +492,7 @@ internal static class AuthClient
 		{
 			return false;
 		}
-		string text = "\"" + key + "\":true";
-		return json.Replace(" ", "").Contains(text);
+		return json.Replace(" ", "").Contains("\"" + key + "\":true");
 	}
 
 	/// <summary>
@@ -510,18 +505,18 @@ internal static class AuthClient
 		{
 			return null;
 		}
-		string text = "\"" + key + "\":[";
-		int num = json.IndexOf(text);
-		if (num < 0)
+		string pattern = "\"" + key + "\":[";
+		int keyIndex = json.IndexOf(pattern);
+		if (keyIndex < 0)
 		{
 			return null;
 		}
 		// The minus one moves the start back onto the "[" so that it is included in the result.
-		int num2 = num + text.Length - 1;
-		int num3 = json.IndexOf("]", num2);
-		if (num3 >= num2)
+		int start = keyIndex + pattern.Length - 1;
+		int end = json.IndexOf("]", start);
+		if (end >= start)
 		{
-			return json.Substring(num2, num3 - num2 + 1);
+			return json.Substring(start, end - start + 1);
 		}
 		return null;
 	}
@@ -538,15 +533,14 @@ internal static class AuthClient
 		}
 		List<string> list = new List<string>();
 		// Splits on the quote-comma-quote between items, so ["a","b"] splits into ["a and b"].
-		string[] array = arr.Split(new string[1] { "\",\"" }, StringSplitOptions.None);
-		foreach (string text in array)
+		foreach (string piece in arr.Split(new[] { "\",\"" }, StringSplitOptions.None))
 		{
 			// Trimming quotes, whitespace and brackets from each piece turns ["a and b"] into a
 			// and b. Empty pieces are dropped.
-			string text2 = text.Trim(new char[7] { '"', ' ', '\t', '\r', '\n', '[', ']' });
-			if (!string.IsNullOrEmpty(text2))
+			string item = piece.Trim(new[] { '"', ' ', '\t', '\r', '\n', '[', ']' });
+			if (!string.IsNullOrEmpty(item))
 			{
-				list.Add(text2.Replace("\\\"", "\"").Replace("\\\\", "\\"));
+				list.Add(item.Replace("\\\"", "\"").Replace("\\\\", "\\"));
 			}
 		}
 		return list.ToArray();
