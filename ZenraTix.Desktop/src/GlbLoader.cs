@@ -29,9 +29,9 @@ namespace ZenraTix.Desktop
         {
             // The log goes next to the application binaries and is overwritten by each load that
             // reaches a write.
-            string logPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "glb_debug.log");
+            string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "glb_debug.log");
             GlbLoader.DebugLog.Clear();
-            var log = new System.Collections.Generic.List<string>();
+            var log = new List<string>();
             log.Add(DateTime.Now.ToString("o") + " Loading: " + filePath);
             if (!File.Exists(filePath)) { log.Add("  FILE NOT FOUND"); try { File.WriteAllLines(logPath, log.ToArray()); } catch { } return new Model3DGroup(); }
             byte[] glbData = File.ReadAllBytes(filePath);
@@ -42,12 +42,12 @@ namespace ZenraTix.Desktop
             uint version = BitConverter.ToUInt32(glbData, 4);
             // The first chunk's byte length is read at offset 12, and its JSON text begins at
             // offset 20.
-            uint length1 = BitConverter.ToUInt32(glbData, 12);
+            uint jsonLength = BitConverter.ToUInt32(glbData, 12);
             // Rejects a JSON length that would run past the end of the file before the string is
             // decoded.
-            if (length1 > (uint)(glbData.Length - 20)) return new Model3DGroup();
-            string jsonStr = Encoding.UTF8.GetString(glbData, 20, (int)length1);
-            int chunkDataOffset = 20 + (int)length1;
+            if (jsonLength > (uint)(glbData.Length - 20)) return new Model3DGroup();
+            string jsonStr = Encoding.UTF8.GetString(glbData, 20, (int)jsonLength);
+            int chunkDataOffset = 20 + (int)jsonLength;
             // Skips the second chunk's 8-byte length-and-type header, so all buffer view offsets
             // below are relative to the binary payload.
             int binDataOffset = chunkDataOffset + 8;
@@ -128,12 +128,12 @@ namespace ZenraTix.Desktop
             double modelHeight = Math.Max(0.001, maxY - minY);
             double scaleFactor = 5.12 / modelHeight;
             var result = new Model3DGroup();
-            var finTransform = Matrix3D.Identity;
+            var finalTransform = Matrix3D.Identity;
             // Matrix3D appends each operation, so points are first centred, then scaled uniformly,
             // then turned 180° about Y, which negates X and Z.
-            finTransform.Translate(new Vector3D(-cx, -cy, -cz));
-            finTransform.Scale(new Vector3D(scaleFactor, scaleFactor, scaleFactor));
-            finTransform.Rotate(new System.Windows.Media.Media3D.Quaternion(new Vector3D(0.0, 1.0, 0.0), 180.0));
+            finalTransform.Translate(new Vector3D(-cx, -cy, -cz));
+            finalTransform.Scale(new Vector3D(scaleFactor, scaleFactor, scaleFactor));
+            finalTransform.Rotate(new Quaternion(new Vector3D(0.0, 1.0, 0.0), 180.0));
             // Screen bounds are taken after the final transform, so the UVs computed below line up
             // with the vertex positions that are actually rendered.
             double screenMinX = double.MaxValue, screenMaxX = double.MinValue;
@@ -143,7 +143,7 @@ namespace ZenraTix.Desktop
                 if (!entry.Item3) continue;
                 for (int vi = 0; vi < entry.Item1.Positions.Count; vi++)
                 {
-                    var v = finTransform.Transform(entry.Item1.Positions[vi]);
+                    var v = finalTransform.Transform(entry.Item1.Positions[vi]);
                     if (v.X < screenMinX) screenMinX = v.X;
                     if (v.X > screenMaxX) screenMaxX = v.X;
                     if (v.Y < screenMinY) screenMinY = v.Y;
@@ -164,7 +164,7 @@ namespace ZenraTix.Desktop
                 var t = new MeshGeometry3D();
                 for (int vi = 0; vi < orig.Positions.Count; vi++)
                 {
-                    var v = finTransform.Transform(orig.Positions[vi]);
+                    var v = finalTransform.Transform(orig.Positions[vi]);
                     // Moves screen vertices 0.003 units along +Z in final space, so the screen
                     // sits in front of any chassis surface lying in the same plane.
                     if (isScreen) v.Z += 0.003;
@@ -175,7 +175,7 @@ namespace ZenraTix.Desktop
                     // Transforming a Vector3D ignores the translation, and the scale here is
                     // uniform, so only the length changes; the vector is then renormalized unless
                     // it is near zero.
-                    var v = finTransform.Transform(orig.Normals[vi]);
+                    var v = finalTransform.Transform(orig.Normals[vi]);
                     if (v.LengthSquared > 0.00001) v.Normalize();
                     t.Normals.Add(v);
                 }
@@ -379,7 +379,7 @@ namespace ZenraTix.Desktop
                 {
                     if (!FitsInBuffer(binData, idxStart, idxAccessor.count, 2, 2)) return null;
                     int idxOffset = (int)idxStart;
-                    for (int i = 0; i < idxAccessor.count; i++) indices.Add((int)BitConverter.ToUInt16(binData, idxOffset + i * 2));
+                    for (int i = 0; i < idxAccessor.count; i++) indices.Add(BitConverter.ToUInt16(binData, idxOffset + i * 2));
                 }
                 else if (idxAccessor.componentType == 5125)
                 {
@@ -391,7 +391,7 @@ namespace ZenraTix.Desktop
                 {
                     if (!FitsInBuffer(binData, idxStart, idxAccessor.count, 1, 1)) return null;
                     int idxOffset = (int)idxStart;
-                    for (int i = 0; i < idxAccessor.count; i++) indices.Add((int)binData[idxOffset + i]);
+                    for (int i = 0; i < idxAccessor.count; i++) indices.Add(binData[idxOffset + i]);
                 }
             }
             else { for (int i = 0; i < positions.Length; i++) indices.Add(i); }
@@ -427,14 +427,14 @@ namespace ZenraTix.Desktop
                         if (tex.source != null && imageBrushes.ContainsKey(tex.source.Value))
                         {
                             var ib = imageBrushes[tex.source.Value];
-                            return new MaterialGroup { Children = { new DiffuseMaterial(ib), new System.Windows.Media.Media3D.SpecularMaterial(new SolidColorBrush(Color.FromArgb(120, 220, 230, 245)), 70.0) } };
+                            return new MaterialGroup { Children = { new DiffuseMaterial(ib), new SpecularMaterial(new SolidColorBrush(Color.FromArgb(120, 220, 230, 245)), 70.0) } };
                         }
                     }
                 }
             }
             if (name.Contains("glass"))
             {
-                return new MaterialGroup { Children = { new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(30, 35, 45))), new System.Windows.Media.Media3D.SpecularMaterial(new SolidColorBrush(Color.FromRgb(220, 235, 255)), 120.0) } };
+                return new MaterialGroup { Children = { new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(30, 35, 45))), new SpecularMaterial(new SolidColorBrush(Color.FromRgb(220, 235, 255)), 120.0) } };
             }
             {
                 var baseColor = Color.FromRgb(50, 55, 65);
@@ -466,7 +466,7 @@ namespace ZenraTix.Desktop
                 { if (baseColor.R < 40 && baseColor.G < 40 && baseColor.B < 40) baseColor = Color.FromRgb(55, 62, 72); }
                 else if (name.Contains("camera lens") || name.Contains("lens"))
                 {
-                    return new MaterialGroup { Children = { new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(15, 22, 35))), new System.Windows.Media.Media3D.SpecularMaterial(new SolidColorBrush(Color.FromRgb(140, 190, 240)), 120.0) } };
+                    return new MaterialGroup { Children = { new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(15, 22, 35))), new SpecularMaterial(new SolidColorBrush(Color.FromRgb(140, 190, 240)), 120.0) } };
                 }
                 return CreateChassisMaterial(baseColor);
             }
@@ -536,7 +536,7 @@ namespace ZenraTix.Desktop
                 Children =
                 {
                     new DiffuseMaterial(new SolidColorBrush(baseColor)),
-                    new System.Windows.Media.Media3D.SpecularMaterial(new SolidColorBrush(Color.FromRgb(190, 205, 225)), 85.0)
+                    new SpecularMaterial(new SolidColorBrush(Color.FromRgb(190, 205, 225)), 85.0)
                 }
             };
         }
