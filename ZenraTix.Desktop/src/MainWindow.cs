@@ -339,7 +339,7 @@ namespace ZenraTix.Desktop
         /// </summary>
         private TextBlock? rawPitchVal, rawRollVal, rawYawVal;
         private TextBlock? rawQwVal, rawQxVal, rawQyVal;
-        private TextBlock? rawGyroXVal, rawAccXVal, rawMagVal, rawGravVal;
+        private TextBlock? rawGyroMagVal, rawAccelMagVal, rawMagVal, rawGravVal;
         private TextBlock? rawSeqVal, rawTransportVal;
 
         /// <summary>
@@ -819,8 +819,7 @@ namespace ZenraTix.Desktop
                 VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 0)
             };
 
-            var tRef = tab;
-            btn.Click += (_, _) => SelectNavTab(tRef);
+            btn.Click += (_, _) => SelectNavTab(tab);
 
             container.Children.Add(btn);
             container.Children.Add(underline);
@@ -1023,10 +1022,8 @@ namespace ZenraTix.Desktop
             rawGrid.Children.Add(CreateTelemetryCell("QUATERNION QY", out rawQyVal, "0.000", 10, 0));
 
             // Row 2 cells
-            rawGrid.Children.Add(CreateTelemetryCell("GYRO MAGNITUDE", out rawGyroXVal, "0.00 rad/s", 0, 2));
-            // This cell and the gyro cell before it receive vector lengths from UpdateInterface,
-            // as their labels say, even though the fields are named rawAccXVal and rawGyroXVal.
-            rawGrid.Children.Add(CreateTelemetryCell("LINEAR ACCEL", out rawAccXVal, "0.00 m/s²", 2, 2));
+            rawGrid.Children.Add(CreateTelemetryCell("GYRO MAGNITUDE", out rawGyroMagVal, "0.00 rad/s", 0, 2));
+            rawGrid.Children.Add(CreateTelemetryCell("LINEAR ACCEL", out rawAccelMagVal, "0.00 m/s²", 2, 2));
             rawGrid.Children.Add(CreateTelemetryCell("MAGNETIC FIELD", out rawMagVal, "0.0 µT", 4, 2));
             rawGrid.Children.Add(CreateTelemetryCell("GRAVITY VECTOR", out rawGravVal, "9.81 m/s²", 6, 2));
             rawGrid.Children.Add(CreateTelemetryCell("PACKET SEQUENCE", out rawSeqVal, "#000000", 8, 2));
@@ -1231,21 +1228,21 @@ namespace ZenraTix.Desktop
                 entitlementsList.ColumnDefinitions.Add(new ColumnDefinition());
                 entitlementsList.ColumnDefinitions.Add(new ColumnDefinition());
 
-                var el1 = new StackPanel();
-                el1.Children.Add(MakeProCheck("Chroma Green & Blue Backdrops"));
-                el1.Children.Add(MakeProCheck("9:16 & 16:9 Cinema Aspect Ratios"));
-                el1.Children.Add(MakeProCheck("OBS Standalone Popup Window"));
-                el1.Children.Add(MakeProCheck("Lifetime Commercial License"));
-                Grid.SetColumn(el1, 0);
-                entitlementsList.Children.Add(el1);
+                var leftChecks = new StackPanel();
+                leftChecks.Children.Add(MakeProCheck("Chroma Green & Blue Backdrops"));
+                leftChecks.Children.Add(MakeProCheck("9:16 & 16:9 Cinema Aspect Ratios"));
+                leftChecks.Children.Add(MakeProCheck("OBS Standalone Popup Window"));
+                leftChecks.Children.Add(MakeProCheck("Lifetime Commercial License"));
+                Grid.SetColumn(leftChecks, 0);
+                entitlementsList.Children.Add(leftChecks);
 
-                var el2 = new StackPanel();
-                el2.Children.Add(MakeProCheck("Side Movement (6DOF Drift)"));
-                el2.Children.Add(MakeProCheck("Scale Slider (40% - 250%)"));
-                el2.Children.Add(MakeProCheck("Wi-Fi UDP Streaming Mode"));
-                el2.Children.Add(MakeProCheck("Priority Pipeline Updates"));
-                Grid.SetColumn(el2, 1);
-                entitlementsList.Children.Add(el2);
+                var rightChecks = new StackPanel();
+                rightChecks.Children.Add(MakeProCheck("Side Movement (6DOF Drift)"));
+                rightChecks.Children.Add(MakeProCheck("Scale Slider (40% - 250%)"));
+                rightChecks.Children.Add(MakeProCheck("Wi-Fi UDP Streaming Mode"));
+                rightChecks.Children.Add(MakeProCheck("Priority Pipeline Updates"));
+                Grid.SetColumn(rightChecks, 1);
+                entitlementsList.Children.Add(rightChecks);
 
                 planStack.Children.Add(entitlementsList);
             }
@@ -1257,11 +1254,11 @@ namespace ZenraTix.Desktop
             content.Children.Add(row1);
 
             // C. Companion Android & Hardware Setup block
-            var gmsRepair = Card(0);
-            gmsRepair.Margin = new Thickness(0, 0, 0, 18);
-            var gmsStack = Stack();
-            gmsStack.Children.Add(SectionTitle("ANDROID COMPANION & HARDWARE SETUP"));
-            gmsStack.Children.Add(new TextBlock
+            var companionCard = Card(0);
+            companionCard.Margin = new Thickness(0, 0, 0, 18);
+            var companionStack = Stack();
+            companionStack.Children.Add(SectionTitle("ANDROID COMPANION & HARDWARE SETUP"));
+            companionStack.Children.Add(new TextBlock
             {
                 Text = "Deploy the ZenraTix sensor companion APK to your Android device over USB. Automatically configures the ADB high-frequency motion tunnel, runtime permissions, and launches the app.",
                 FontSize = 11, Foreground = Brush(Aluminum400), TextWrapping = TextWrapping.Wrap, LineHeight = 16, Margin = new Thickness(0, 8, 0, 12)
@@ -1278,9 +1275,9 @@ namespace ZenraTix.Desktop
             apkFolderBtn.Click += (_, _) => OpenCompanionApkFolder();
             adbBtnStack.Children.Add(apkFolderBtn);
 
-            gmsStack.Children.Add(adbBtnStack);
-            gmsRepair.Child = gmsStack;
-            content.Children.Add(gmsRepair);
+            companionStack.Children.Add(adbBtnStack);
+            companionCard.Child = companionStack;
+            content.Children.Add(companionCard);
 
             // D. Regenerate Code & Session Signout block
             var row2 = new Grid { Margin = new Thickness(0, 0, 0, 18) };
@@ -1950,8 +1947,7 @@ namespace ZenraTix.Desktop
                 Height = 2, Background = isActive ? Brush(RedSignal) : System.Windows.Media.Brushes.Transparent, VerticalAlignment = VerticalAlignment.Bottom
             };
 
-            var tRef = tab;
-            btn.Click += (_, _) => SwitchInspectorTab(tRef);
+            btn.Click += (_, _) => SwitchInspectorTab(tab);
 
             container.Children.Add(btn);
             container.Children.Add(underline);
@@ -3177,8 +3173,7 @@ namespace ZenraTix.Desktop
             // Dispatcher.Invoke.
             Task.Factory.StartNew(() =>
             {
-                string? exportError = null;
-                string path = blenderExporter.ExportBundle(modelToExport, isTestMode, out exportError);
+                string path = blenderExporter.ExportBundle(modelToExport, isTestMode, out string? exportError);
                 return new Tuple<string, string?>(path, exportError);
             }).ContinueWith(t =>
             {
@@ -3202,7 +3197,6 @@ namespace ZenraTix.Desktop
                     }
                     else
                     {
-                        string outPath = t.Result.Item1;
                         scene.ShowSyncFeedback("✓ BUNDLE EXPORTED: OPENED IN BLENDER");
                     }
                 });
@@ -3383,8 +3377,8 @@ namespace ZenraTix.Desktop
             if (rawQwVal != null) rawQwVal.Text = frame.AbsoluteOrientation.W.ToString("0.000", CultureInfo.InvariantCulture);
             if (rawQxVal != null) rawQxVal.Text = frame.AbsoluteOrientation.X.ToString("0.000", CultureInfo.InvariantCulture);
             if (rawQyVal != null) rawQyVal.Text = frame.AbsoluteOrientation.Y.ToString("0.000", CultureInfo.InvariantCulture);
-            if (rawGyroXVal != null) rawGyroXVal.Text = frame.Gyro.Length.ToString("0.00", CultureInfo.InvariantCulture) + " rad/s";
-            if (rawAccXVal != null) rawAccXVal.Text = frame.LinearAcceleration.Length.ToString("0.00", CultureInfo.InvariantCulture) + " m/s²";
+            if (rawGyroMagVal != null) rawGyroMagVal.Text = frame.Gyro.Length.ToString("0.00", CultureInfo.InvariantCulture) + " rad/s";
+            if (rawAccelMagVal != null) rawAccelMagVal.Text = frame.LinearAcceleration.Length.ToString("0.00", CultureInfo.InvariantCulture) + " m/s²";
             if (rawMagVal != null) rawMagVal.Text = frame.Magnetic.Length.ToString("0.0", CultureInfo.InvariantCulture) + " µT";
             if (rawGravVal != null) rawGravVal.Text = frame.Gravity.Length.ToString("0.00", CultureInfo.InvariantCulture) + " m/s²";
             // Zero-padded to six digits; for example, 42 shows as "#000042". Larger numbers simply
