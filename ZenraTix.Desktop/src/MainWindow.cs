@@ -255,7 +255,7 @@ namespace ZenraTix.Desktop
         /// instance and its controls are dropped.
         /// </summary>
         private UIElement? studioPanel;
-        private UIElement? settingsPanel;
+        private UIElement? statsPanel;
         private ScrollViewer? sidebarScroll;
 
         /// <summary>
@@ -283,8 +283,8 @@ namespace ZenraTix.Desktop
         /// Second scale slider and label, in the Stats tab. SetPhoneScale writes both pairs, so the
         /// Studio and Stats sliders always show the same value.
         /// </summary>
-        private Slider? settingsSizeSlider;
-        private TextBlock? settingsSizeLabel;
+        private Slider? statsSizeSlider;
+        private TextBlock? statsSizeLabel;
 
         /// <summary>
         /// Bottom-strip motion label and its 24 meter bars. UpdateInterface recolours the bars on
@@ -1913,7 +1913,7 @@ namespace ZenraTix.Desktop
             // The Stats panel is built only here, unlike studioPanel, which OnEntitlementsChanged
             // rebuilds.
             studioPanel = BuildStudioInspectorSections();
-            settingsPanel = BuildSettingsTab();
+            statsPanel = BuildStatsTab();
 
             sidebarScroll = new ScrollViewer
             {
@@ -1970,7 +1970,7 @@ namespace ZenraTix.Desktop
             }
             else if (tab == SidebarTab.Stats)
             {
-                sidebarScroll!.Content = settingsPanel;
+                sidebarScroll!.Content = statsPanel;
             }
         }
 
@@ -2736,19 +2736,19 @@ namespace ZenraTix.Desktop
             scaleHeaderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             scaleHeaderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             scaleHeaderGrid.Children.Add(Text("PHONE MODEL SCALE", 9, TextMuted, FontWeights.SemiBold));
-            settingsSizeLabel = Text("100%", 11, TextMain, FontWeights.Bold);
-            Grid.SetColumn(settingsSizeLabel, 1);
-            scaleHeaderGrid.Children.Add(settingsSizeLabel);
+            statsSizeLabel = Text("100%", 11, TextMain, FontWeights.Bold);
+            Grid.SetColumn(statsSizeLabel, 1);
+            scaleHeaderGrid.Children.Add(statsSizeLabel);
             stack.Children.Add(scaleHeaderGrid);
 
-            settingsSizeSlider = new Slider
+            statsSizeSlider = new Slider
             { 
                 Minimum = 40, Maximum = 250, Value = 100, SmallChange = 1, LargeChange = 10, 
                 Margin = new Thickness(0, 6, 0, 0), Cursor = Cursors.Hand 
             };
             // Feeds the same SetPhoneScale as the Studio slider, which keeps both sliders in step.
-            settingsSizeSlider.ValueChanged += (_, _) => SetPhoneScale(settingsSizeSlider.Value);
-            stack.Children.Add(settingsSizeSlider);
+            statsSizeSlider.ValueChanged += (_, _) => SetPhoneScale(statsSizeSlider.Value);
+            stack.Children.Add(statsSizeSlider);
 
             translationModeText = Text("OFF  •  ROTATION ONLY", 9, TextMuted, FontWeights.SemiBold);
             translationModeText.Margin = new Thickness(0, 8, 0, 0);
@@ -2800,7 +2800,7 @@ namespace ZenraTix.Desktop
         /// <summary>
         /// The card order here is the top-to-bottom order in the Stats tab.
         /// </summary>
-        private UIElement BuildSettingsTab()
+        private UIElement BuildStatsTab()
         {
             var stack = Stack();
             stack.Children.Add(BuildConnectionCard());
@@ -2825,8 +2825,8 @@ namespace ZenraTix.Desktop
             // already equal, so nothing is written a second time.
             if (sizeSlider != null && Math.Abs(sizeSlider.Value - percent) > 0.5) sizeSlider.Value = percent;
 
-            if (settingsSizeLabel != null) settingsSizeLabel.Text = text;
-            if (settingsSizeSlider != null && Math.Abs(settingsSizeSlider.Value - percent) > 0.5) settingsSizeSlider.Value = percent;
+            if (statsSizeLabel != null) statsSizeLabel.Text = text;
+            if (statsSizeSlider != null && Math.Abs(statsSizeSlider.Value - percent) > 0.5) statsSizeSlider.Value = percent;
         }
 
         /// <summary>
