@@ -14,7 +14,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Media;
-using Config = ZenraTix.Desktop.Config;
 
 namespace ZenraTix.Desktop
 {
