@@ -1,8 +1,6 @@
 /*
  * Declares one enum whose values label separate sign-in failure causes.
  */
-using System.Web.Script.Serialization;
-
 namespace ZenraTix.Desktop
 {
     /// <summary>
